@@ -321,8 +321,8 @@ namespace AddyIME.App
             int count = 0;
             foreach (var line in File.ReadAllLines(dlg.FileName, Encoding.UTF8))
             {
-                // Each line is trimmed, and blank lines and lines starting with # are skipped.
-                var trimmed = line.Trim(); if (string.IsNullOrEmpty(trimmed) || trimmed.StartsWith("#")) continue;
+                // Only each line's end is trimmed, so an empty first column stays; blank and # lines are skipped.
+                var trimmed = line.TrimEnd(); if (string.IsNullOrEmpty(trimmed) || trimmed.StartsWith("#")) continue;
                 var p = trimmed.Split('\t');
                 if (p.Length >= 2 && !string.IsNullOrWhiteSpace(p[1]))
                 {

@@ -15,6 +15,8 @@ public static class UpdateChecker
 {
     private const string ReleasesApiUrl = "https://api.github.com/repos/cyretor/addy-ime/releases?per_page=15";
 
+    public static string CurrentVersion => AddyConstants.AppVersion;
+
     /// <summary>
     /// アプリ起動時に自動更新チェックを走らせるべきかを判定するプリドケート（最後に起動時チェックした時刻から 24 時間以上経過しているか）。
     /// </summary>

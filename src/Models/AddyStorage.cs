@@ -14,6 +14,7 @@ public static class AddyStorage
     public static string UserDictPath => Path.Combine(DataDir, "user_dict.tsv");
     private static string SettingsPath => Path.Combine(DataDir, "settings.json");
     private static string HistoryPath => Path.Combine(DataDir, "conversion_history.tsv");
+    private static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
 
     public static AddySettings LoadSettings()
     {
@@ -30,7 +31,7 @@ public static class AddyStorage
     public static void SaveSettings(AddySettings settings)
     {
         Directory.CreateDirectory(DataDir);
-        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(SettingsPath, JsonSerializer.Serialize(settings, Indented));
     }
 
     /// <summary>
@@ -110,9 +111,8 @@ public static class AddyStorage
     /// </summary>
     public static int ExportConversionHistory(string path, AddySettings settings)
     {
-        var entries = File.Exists(HistoryPath)
-            ? File.ReadAllLines(HistoryPath, Encoding.UTF8).Where(l => !string.IsNullOrWhiteSpace(l)).Select(l => (l.Split('\t').Concat(["", "", ""])).Take(3).ToArray()).ToList()
-            : [];
+        var lines = File.Exists(HistoryPath) ? File.ReadAllLines(HistoryPath, Encoding.UTF8) : [];
+        var entries = lines.Where(l => !string.IsNullOrWhiteSpace(l)).Select(l => l.Split('\t').Concat(["", "", ""]).Take(3).ToArray()).ToList();
         var exportedAt = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
         var settingsJson = JsonSerializer.Serialize(settings);
         var sb = new StringBuilder();
@@ -126,7 +126,7 @@ public static class AddyStorage
                     exportedAt,
                     settings,
                     history = entries.Select(e => new { time = e[0], reading = e[1], surface = e[2] })
-                }, new JsonSerializerOptions { WriteIndented = true }));
+                }, Indented));
                 break;
             case ".tsv":
                 sb.AppendLine($"# Addy IME v{AddyConstants.AppVersion}");

@@ -61,7 +61,8 @@ public class AddyStorageTests : IDisposable
         Assert.Equal(("dark", "Ctrl+Shift+S"), (loaded.ThemeMode, loaded.SettingsShortcut.Display));
 
         WriteDataFile("settings.json", "{ not json");
-        Assert.Equal(("auto", "Ctrl+Shift+A"), (AddyStorage.LoadSettings().ThemeMode, AddyStorage.LoadSettings().QuickAddShortcut.Display));
+        var defaults = AddyStorage.LoadSettings();
+        Assert.Equal(("auto", "Ctrl+Shift+A"), (defaults.ThemeMode, defaults.QuickAddShortcut.Display));
     }
 
     [Fact]

@@ -35,6 +35,16 @@ public class AddyStorageTests : IDisposable
     }
 
     [Fact]
+    public void LoadUserDict_OnAFreshFolder_LeavesAnEmptyFileToExport()
+    {
+        Assert.Empty(AddyStorage.LoadUserDict());
+
+        var exported = Path.Combine(_home, "export.tsv");
+        File.Copy(AddyStorage.UserDictPath, exported);
+        Assert.Empty(File.ReadAllText(exported));
+    }
+
+    [Fact]
     public void UserDict_IsStoredInTheImportColumnOrder()
     {
         AddyStorage.SaveUserDict([new UserWordEntry { Reading = "", Surface = "@@", PartOfSpeech = "記号", Memo = "", InputKey = "atat", Folder = "未分類" }]);

@@ -37,12 +37,14 @@ public static class AddyStorage
     /// <summary>
     /// Columns are reading, surface, part of speech, memo, input key and folder, the order the
     /// TSV import reads. Only the line's end is trimmed, so an empty reading stays the first column.
+    /// A missing file is created empty, so the export and the data folder are there from the first run.
     /// </summary>
     public static List<UserWordEntry> LoadUserDict()
     {
         var words = new List<UserWordEntry>();
         if (!File.Exists(UserDictPath))
         {
+            SaveUserDict(words);
             return words;
         }
 

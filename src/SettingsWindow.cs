@@ -453,6 +453,7 @@ namespace AddyIME.App
                 _settings.ThemeMode = themeMode;
                 AddyStorage.SaveSettings(_settings);
                 ThemeManager.ApplyTheme(themeMode);
+                UpdateThemeCardHighlight(themeMode);
                 FooterStatusText.Text = $"外観テーマを「{((System.Windows.Controls.ComboBoxItem)ThemeCombo.SelectedItem).Content}」に変更しました。";
             }
         }
